@@ -8,11 +8,22 @@
 using System;
 using System.Text;
 using System.Data.Common;
+using Microsoft.Data.Sqlite;
 
 namespace sqlrunner
 {
     class Program
     {
+        public static void Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.WriteLine("usage: sqlrunner <connection string> <sql> [--query]");
+                return;
+            }
+            Execute(new SqliteConnection(args[0]), new SqliteCommand(args[1]), args.Length > 2 && args[2] == "--query");
+        }
+
         /// <summary>
         /// Every value is written as a JSON string, so numbers appear quoted and a database null
         /// becomes an empty string. With no rows, only the brackets are printed.
