@@ -96,18 +96,27 @@ namespace sqlrunner
         public static void Execute(DbConnection connection, DbCommand command, bool isQuery)
         {
             connection.Open();
-            command.Connection = connection;
-            // isQuery decides whether rows are read and printed or only the affected-row count is
-            // printed.
-            if (isQuery)
+            try
             {
-                Console.WriteLine(Program.ToJson(command.ExecuteReader()));
+                command.Connection = connection;
+                // isQuery decides whether rows are read and printed or only the affected-row count is
+                // printed.
+                if (isQuery)
+                {
+                    using (DbDataReader reader = command.ExecuteReader())
+                    {
+                        Console.WriteLine(Program.ToJson(reader));
+                    }
+                }
+                else
+                {
+                    Console.WriteLine("{ \"rowsAffected\": " + command.ExecuteNonQuery() + "}");
+                }
             }
-            else
+            finally
             {
-                Console.WriteLine("{ \"rowsAffected\": " + command.ExecuteNonQuery() + "}");
+                connection.Close();
             }
-            connection.Close();
         }
     }
 }

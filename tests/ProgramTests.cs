@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace sqlrunner.Tests
@@ -16,11 +17,19 @@ namespace sqlrunner.Tests
             return output.ToString();
         }
 
+        private void AssertClosedAfterFailure(string sql, bool isQuery)
+        {
+            var db = new SqliteConnection(connection);
+            Assert.Throws<SqliteException>(() => Program.Execute(db, new SqliteCommand(sql), isQuery));
+            Assert.Equal(System.Data.ConnectionState.Closed, db.State);
+        }
+
         [Fact]
         public void NonQueryPrintsRowsAffected()
         {
             Assert.Equal("{ \"rowsAffected\": 0}\n", Run(connection, "CREATE TABLE t (a TEXT)"));
             Assert.Equal("{ \"rowsAffected\": 2}\n", Run(connection, "INSERT INTO t VALUES ('x'), ('y')"));
+            AssertClosedAfterFailure("INSERT INTO missing VALUES (1)", false);
         }
 
         [Fact]
@@ -31,6 +40,7 @@ namespace sqlrunner.Tests
             Assert.Equal(
                 "[\n  { \"name\": \"Ann \\\"A\\\"\",  \"age\": \"31\" },\n  { \"name\": \"Bob\",  \"age\": \"\" }\n]\n",
                 Run(connection, "SELECT name, age FROM t", "--query"));
+            AssertClosedAfterFailure("SELECT abs(-9223372036854775807 - 1)", true);
         }
 
         [Fact]
